@@ -55,7 +55,7 @@ namespace SonDurakLauncher
         /// </summary>
         static string Api(string path, string repo = null)
         {
-            return "https://api.github.com/repos/example-user/"
+            return Config.ApiRoot
                    + (repo ?? "game-repo") + path;
         }
 
@@ -239,7 +239,7 @@ namespace SonDurakLauncher
             // With one, it goes through the contents endpoint, where the raw Accept header below
             // asks for the file body instead of JSON metadata.
             string url = string.IsNullOrEmpty(Config.Token)
-                ? "https://raw.githubusercontent.com/example-user/"
+                ? Config.RawRoot
                   + "game-repo" + "/" + commitSha + "/" + rel
                 : Api("/contents/" + rel + "?ref=" + commitSha);
             using (var req = new HttpRequestMessage(HttpMethod.Get, url))
