@@ -30,7 +30,8 @@ namespace SonDurakLauncher.Tests
                     Assert.Equal(5, PlannedFiles(state));
                     Assert.Equal("1.0", state["latestVersion"]);   // news.json cached before the install
                     l.Command(new { cmd = "install" });
-                    Assert.Contains(l.Until(line => line.Contains("\"status\":\"ready\"")), Progress);
+                    Assert.Contains(l.Until(line => line.Contains("\"status\":\"ready\"")),
+                        line => Progress(line) && line.Contains("\"files\":5,\"filesTotal\":5"));
                     Assert.Equal("start()", File.ReadAllText(Path.Combine(l.GameDir, "js", "app.js")));
 
                     gh.Commit("game-repo", ("Son Durak/js/app.js", "start(2)"), ("Son Durak/js/lib/old.js", null));
