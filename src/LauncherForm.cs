@@ -5,7 +5,7 @@
  * news. If the game files are identical it adopts the new version quietly; otherwise it builds an
  * install plan. SendState reduces the busy, offline, error, install and version fields to one
  * status string. Play opens a single GameForm or forwards join and host requests to the open one,
- * relays its messages, and on close adds play time and checks again.
+ * relays its messages, and on close adds play time and, unless an install runs, checks again.
  */
 using System;
 using System.Collections.Generic;
@@ -324,8 +324,9 @@ namespace SonDurakLauncher
                 PlayStats.Add(DateTime.UtcNow - playStart);
                 Send(new { type = "game-state", open = false });
                 // The check is started without being awaited, so the handler returns at once and
-                // the check continues on the UI thread.
-                SendState(); CheckAsync();
+                // the check continues on the UI thread. Skipped during an install, as the check
+                // command is.
+                SendState(); if (!busy) CheckAsync();
             };
             game.Show();
             Send(new { type = "game-state", open = true });

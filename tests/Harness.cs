@@ -107,6 +107,9 @@ namespace SonDurakLauncher.Tests
             return l;
         }
 
+        // Stops or resumes the server, so that requests wait in between.
+        public void Pause(bool pause) { Paths.Run(Repos, "kill", (pause ? "-STOP " : "-CONT ") + server.Id); }
+
         public void Dispose()
         {
             try { server.Kill(); server.WaitForExit(); } catch { }

@@ -65,6 +65,18 @@ namespace SonDurakLauncher.Tests
                 l.State("checking");
                 l.Command(new { cmd = "play" });
                 Assert.Equal("https://sondurak.game/index.html?lang=en&name=Zed", l.Navigate(Launcher.Game));
+
+                // The game closed while an update runs starts no check until the update is done.
+                gh.Commit("game-repo", ("Son Durak/js/app.js", "start(2)"));
+                l.Command(new { cmd = "check" });
+                l.State("update");
+                gh.Pause(true);
+                l.Command(new { cmd = "update" });
+                l.State("busy");
+                l.Send(Launcher.Game, "message", "\"quit\"");
+                l.Post(Launcher.Page, m => Type(m, "game-state") && !(bool)m["open"]);
+                gh.Pause(false);
+                Assert.Single(l.Until(line => line.Contains("\"status\":\"ready\"")), line => line.Contains("\"status\":\"busy\""));
             }
         }
     }
