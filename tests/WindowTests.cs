@@ -66,7 +66,7 @@ namespace SonDurakLauncher.Tests
                 l.Command(new { cmd = "play" });
                 Assert.Equal("https://sondurak.game/index.html?lang=en&name=Zed", l.Navigate(Launcher.Game));
 
-                // The game closed while an update runs starts no check until the update is done.
+                // Closing the game while an update runs starts no check beside the update.
                 gh.Commit("game-repo", ("Son Durak/js/app.js", "start(2)"));
                 l.Command(new { cmd = "check" });
                 l.State("update");
