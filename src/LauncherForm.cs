@@ -179,10 +179,10 @@ namespace SonDurakLauncher
             {
                 // Expects {"notes":[{"version":...},...]} with the newest note first. A missing
                 // notes key or any other shape mismatch throws and yields null.
-                var news = ReadJson(file) as System.Collections.Generic.Dictionary<string, object>;
+                var news = ReadJson(file) as Dictionary<string, object>;
                 var notes = news != null ? news["notes"] as System.Collections.IList : null;
                 return notes != null && notes.Count > 0
-                    ? ((System.Collections.Generic.Dictionary<string, object>)notes[0])["version"] as string
+                    ? ((Dictionary<string, object>)notes[0])["version"] as string
                     : null;
             }
             catch { return null; }
@@ -199,9 +199,9 @@ namespace SonDurakLauncher
                 // The launcher updates itself first.
                 if (Updater.SelfUpdateAllowed)
                 {
-                    var self = (string)null; var files = (System.Collections.Generic.List<LauncherFile>)null;
+                    string self = null; List<LauncherFile> files = null;
                     // Failing to plan a launcher update is ignored, so the game check still runs.
-                    try { var p = await Task.Run(() => Updater.LauncherPlanAsync(CancellationToken.None)); self = p.Item1; files = p.Item2; }
+                    try { var p = await Task.Run(() => Updater.LauncherPlanAsync(CancellationToken.None)); self = p.commit; files = p.files; }
                     catch { }
                     // Only a successful self-update ends the check here, since the launcher is
                     // restarting.
@@ -249,7 +249,7 @@ namespace SonDurakLauncher
         // false unless the update actually went through — a failure has to reach the normal
         // check path, because a launcher that stopped looking would strand everyone behind a
         // bad release with no way for the fix to reach them.
-        async Task<bool> SelfUpdateAsync(string commit, System.Collections.Generic.List<LauncherFile> files)
+        async Task<bool> SelfUpdateAsync(string commit, List<LauncherFile> files)
         {
             // The status switches to selfUpdate, and the launcher's download reports through the
             // same progress messages as a game install.

@@ -229,7 +229,7 @@ namespace SonDurakLauncher
 
         // repodaki news.json (yoksa null)
         public static async Task<string> NewsJsonAsync(string commitSha,
-            System.Threading.CancellationToken ct)
+            CancellationToken ct)
         {
             // Escapes each path segment separately so the slashes survive. For example, "Son
             // Durak/news.json" becomes "Son%20Durak/news.json".
