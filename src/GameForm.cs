@@ -82,8 +82,8 @@ namespace SonDurakLauncher
                     if (m == "fullscreen") { SetFull(!full); return; }
                     if (m == null) return;
                     // Language and name are part of the shared preferences.
-                    if (m != null && m.StartsWith("lang:")) Lang.Set(m.Substring(5));
-                    if (m != null && m.StartsWith("name:")) Prefs.Set("name", m.Substring(5));
+                    if (m.StartsWith("lang:")) Lang.Set(m.Substring(5));
+                    if (m.StartsWith("name:")) Prefs.Set("name", m.Substring(5));
                     // The delegate is copied to a local first, so a subscriber removed between the
                     // check and the call cannot cause a null invoke.
                     var hm = HostMessage; if (hm != null) hm(m);
