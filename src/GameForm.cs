@@ -12,7 +12,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using WinForms = System.Windows.Forms;
 
 namespace SonDurakLauncher
 {

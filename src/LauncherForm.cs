@@ -20,7 +20,6 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using WinForms = System.Windows.Forms;
 
 namespace SonDurakLauncher
 {
